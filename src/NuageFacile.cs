@@ -307,7 +307,7 @@ sealed partial class FenetrePrincipale : Window
     }
 
     /// <summary>Crée un dossier sur 1fichier ; renvoie son numéro, ou 0 en cas d'échec.</summary>
-    public async Task<long> NouveauDossier(string nom, long parent)
+    public async Task<long> NouveauDossier(string nom, long parent = 0)
     {
         try
         {

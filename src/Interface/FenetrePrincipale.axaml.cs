@@ -50,7 +50,7 @@ internal sealed partial class FenetrePrincipale : Window
 				string source = Path.Combine(dossierLocal, "Fichier d'essai é.txt"); // un accent, pour la mine des encodages
 				File.WriteAllText(source, $"Bonjour de Nuage Facile {Guid.NewGuid()}");
 				await Envoyer(new() { source }, dossier);
-				Transfert? haut = await Attendre(() => transferts.Tous.FirstOrDefault(t => t.Sens == Sens.Envoi && t.Etat is EtatTransfert.Fini or EtatTransfert.Erreur), 180);
+				Transfert? haut = await Attendre(() => transferts.Tous.FirstOrDefault(t => t.Sens == SensTransfert.Envoi && t.Etat is EtatTransfert.Fini or EtatTransfert.Erreur), 180);
 				etape(haut?.Etat == EtatTransfert.Fini, "Envoyer : " + (haut?.Erreur ?? haut?.Etat.ToString() ?? "trop long"));
 				Element? fichier = await Attendre(() => elements.FirstOrDefault(e => !e.EstDossier && e.Nom.EndsWith(".txt", StringComparison.Ordinal) && e.Fichier.Id > 0), 150);
 				etape(fichier is not null, "le fichier envoyé apparaît dans la liste");
@@ -65,7 +65,7 @@ internal sealed partial class FenetrePrincipale : Window
 				string recu = Path.Combine(dossierLocal, "recu");
 				if (Directory.Exists(recu)) Directory.Delete(recu, true);
 				await Telecharger(new() { renomme! }, recu);
-				Transfert? bas = await Attendre(() => transferts.Tous.FirstOrDefault(t => t.Sens == Sens.Reception && t.Etat is EtatTransfert.Fini or EtatTransfert.Erreur), 120);
+				Transfert? bas = await Attendre(() => transferts.Tous.FirstOrDefault(t => t.Sens == SensTransfert.Telechargement && t.Etat is EtatTransfert.Fini or EtatTransfert.Erreur), 120);
 				etape(bas?.Etat == EtatTransfert.Fini && File.ReadAllText(bas.CheminLocal!) == File.ReadAllText(source), "Télécharger : contenu identique");
 				await Deplacer(new() { renomme! }, sous);
 				etape(!elements.Contains(renomme!), "Déplacer vers le sous-dossier");
@@ -92,7 +92,7 @@ internal sealed partial class FenetrePrincipale : Window
 					etape(false, "effacer le dossier d'essai : " + ex.Message);
 				}
 			}
-			foreach (var t in transferts.Tous.Where(t => t.Sens == Sens.Envoi && t.Etat == EtatTransfert.EnCours &&
+			foreach (var t in transferts.Tous.Where(t => t.Sens == SensTransfert.Envoi && t.Etat == EtatTransfert.EnCours &&
 				string.Equals(Path.GetDirectoryName(t.CheminLocal), dossierLocal, StringComparison.OrdinalIgnoreCase)))
 				transferts.Retirer(t.Id);
 		}

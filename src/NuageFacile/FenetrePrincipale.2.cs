@@ -106,6 +106,10 @@ internal sealed partial class FenetrePrincipale : Window
         }
     }
 
+    /// <summary>La liste montre un vrai dossier de 1fichier qui peut recevoir des fichiers :
+    /// connecté, hors recherche, hors sauvegarde.</summary>
+    private bool SansCompte() => client is not null && !modeRecherche && !EstSauvegarde();
+
     private async void CliqueFichier(object? _, RoutedEventArgs e) => await NouveauDossierDemande();
 
     private async void CliquePartager(object? _, RoutedEventArgs e) => await PartagerDemande();
@@ -171,5 +175,21 @@ internal sealed partial class FenetrePrincipale : Window
         public long Id;
         public ChoixDossier Choix = null!;
         public Func<DossierFichier, bool>? Filtre;
+
+        /// <summary>Au premier dépliage, la ligne d'attente laisse la place aux sous-dossiers.</summary>
+        public async void Deplie(object? sender, AvaloniaPropertyChangedEventArgs e)
+        {
+            if (e.Property != TreeViewItem.IsExpandedProperty || !Item.IsExpanded
+                || Item.Items.Count != 1 || Item.Items[0] is not TreeViewItem { Tag: null })
+                return;
+            try
+            {
+                var contenu = await Choix.Fenetre.cache.ObtenirAsync(Id, false);
+                Item.Items.Clear();
+                foreach (var d in contenu.SousDossiers.Where(d => Filtre is null || Filtre(d)))
+                    Item.Items.Add(Choix.Noeud(d.Id, d.Nom));
+            }
+            catch (Exception ex) { Choix.Fenetre.lblEtat.Text = ex.Message; }
+        }
     }
 }

@@ -70,24 +70,21 @@ internal sealed partial class FenetrePrincipale : Window
     private void Brancher()
     {
         btnTelecharger.Click += async (_, _) => await TelechargerSelection();
-        btnEnvoyer.Click += async (_, _) => await ChoisirEnvoi();
-        btnNouveau.Click += async (_, _) => await NouveauDossier();
+        btnEnvoyer.Click += async (_, _) => await EnvoyerChoix();
+        btnNouveau.Click += async (_, _) => await NouveauDossierDemande();
         btnRenommer.Click += async (_, _) => await RenommerDemande();
         btnDeplacer.Click += async (_, _) => await DeplacerDemande();
         btnEffacer.Click += async (_, _) => await EffacerDemande();
-        btnLien.Click += async (_, _) => await CopierLienDemande();
+        btnLien.Click += async (_, _) => await CopierLien(Selection().FirstOrDefault());
         btnPartager.Click += async (_, _) => await PartagerDemande();
         btnActualiser.Click += async (_, _) => await Actualiser();
-        btnPartout.Click += (_, _) =>
-        {
-            new FenetreTransferts(transferts, this, AllerA, OrdonnerRelancerTout).Show();
-        };
-        btnRecuperer.Click += async (_, _) => await RecupererUnLienAsync();
+        btnPartout.Click += async (_, _) => await ChercherPartout();
+        btnRecuperer.Click += async (_, _) => await RecupererSauvegarde();
 
-        recherche.TextChanged += async (_, _) => await ChercherClavierAsync();
+        recherche.TextChanged += (_, _) => Afficher();
         liste.SelectionChanged += (_, _) => MettreAJourBoutons();
-        liste.DoubleTapped += async (_, _) => await Ouvrir();
-        arbre.SelectionChanged += async (_, _) => await ChangerDossierDepuisArbre();
+        liste.DoubleTapped += async (_, _) => await Ouvrir(liste.SelectedItem as Element);
+        arbre.SelectionChanged += async (_, _) => { if (arbre.SelectedItem is TreeViewItem { Tag: long id } n) await AllerA(id, CheminVers(n)); };
 
         var menu = new ContextMenu();
         void Entree(string glyphe, string texte, Func<Task> action)
@@ -96,25 +93,25 @@ internal sealed partial class FenetrePrincipale : Window
             item.Click += async (_, _) => await action();
             menu.Items.Add(item);
         }
-        Entree("\uE838", "Ouvrir", () => Ouvrir());
+        Entree("\uE838", "Ouvrir", () => Ouvrir(liste.SelectedItem as Element));
         Entree("\uE896", "Télécharger", TelechargerSelection);
-        Entree("\uE71B", "Copier le lien", () => CopierLienDemande());
+        Entree("\uE71B", "Copier le lien", () => CopierLien(Selection().FirstOrDefault()));
         Entree("\uE72D", "Partager", PartagerDemande);
         Entree("\uE8AC", "Renommer", RenommerDemande);
         Entree("\uE8DE", "Déplacer", DeplacerDemande);
         Entree("\uE74D", "Effacer", EffacerDemande);
         liste.ContextMenu = menu;
-        KeyDown += (_, e) => { if (e.Key == Key.F5) _ = Actualiser(); };
+        KeyDown += RaccourciFichiers;
 
         // La liste accepte les fichiers déposés depuis l'extérieur, et les éléments glissés
         // depuis la liste elle-même.
         DragDrop.SetAllowDrop(liste, true);
-        liste.AddHandler(DragDrop.DragOverEvent, (_, e) => SurvolerListe(e), RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        liste.AddHandler(DragDrop.DropEvent, async (_, e) => await DeposerSurListe(e), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        liste.AddHandler(DragDrop.DragOverEvent, (_, e) => e.DragEffects = e.Data.Contains(DataFormats.Files) && !e.Data.Contains(FormatInterne) ? DragDropEffects.Copy : DragDropEffects.None, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        liste.AddHandler(DragDrop.DropEvent, Deposer, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         // Déclenchement du glisser prudent, que pour une pression puis un mouvement réel.
-        liste.AddHandler(InputElement.PointerPressedEvent, (_, e) => DebutGlissement(e), RoutingStrategies.Tunnel);
-        liste.AddHandler(InputElement.PointerMovedEvent, async (_, e) => await GlisserSi(e), RoutingStrategies.Tunnel);
+        liste.AddHandler(InputElement.PointerPressedEvent, (_, e) => departGlisser = e.GetPosition(this), RoutingStrategies.Tunnel);
+        liste.AddHandler(InputElement.PointerMovedEvent, DemarrerGlisser, RoutingStrategies.Tunnel);
     }
 
     /// <summary>Dépôt sur un dossier de l'arbre : les éléments glissés depuis la liste y sont
@@ -218,7 +215,7 @@ internal sealed partial class FenetrePrincipale : Window
 
     private async Task Executer(Transfert t, IProgress<long> p, CancellationToken a)
     {
-        if (t.Sens == Sens.Telechargement)
+        if (t.Sens == SensTransfert.Telechargement)
         {
             await NuageFacile.Transferts.Telechargement.LancerAsync(
                 t, url => client.LienDirectAsync(url, a), httpTelechargement, p, a);

@@ -15,6 +15,29 @@ public sealed record DossierFichier(long Id, string Nom, DateTime Creation, stri
 /// <summary>Une personne avec qui un dossier est partagé : (courriel, peut écrire).</summary>
 public sealed record Partage(string Courriel, bool Ecriture);
 
+/// <summary>Ce qu'un dossier contient : ses sous-dossiers et ses fichiers.</summary>
+public sealed record ContenuDossier(long Id, string Nom, IReadOnlyList<DossierFichier> SousDossiers,
+                                    IReadOnlyList<FichierFichier> Fichiers);
+
+/// <summary>Un fichier du compte, tel que 1fichier le liste.</summary>
+public sealed record FichierFichier(string Url, string Nom, long Taille, DateTime Date, string Type,
+                                    string Checksum, bool MotDePasse)
+{
+    /// <summary>Le numéro du fichier, tiré de son lien : 0 pour ce qui n'a pas de lien chez 1fichier.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public long Id => string.IsNullOrEmpty(Url) ? 0 : (Url.GetHashCode() & int.MaxValue) + 1L;
+}
+
+/// <summary>L'état du compte : stockage chaud et froid (octets), limite du froid, abonnement.</summary>
+public sealed record InfoCompte(long Chaud, long Froid, long QuotaFroid, DateTime FinAbonnement, bool EnvoiInterdit,
+                                bool Depasse, bool Client);
+
+/// <summary>Un refus de 1fichier : le code HTTP (0 pour un « KO ») et un message à montrer.</summary>
+public sealed class ErreurFichier(int code, string message) : Exception(message)
+{
+    public int Code { get; } = code;
+}
+
 /// <summary>
 ///     Parle à l'API 1fichier (https://api.1fichier.com/v1/). Toutes les commandes sont des POST en
 ///     JSON avec l'en-tête Authorization: Bearer <clé>. Entre deux demandes, un écart minimal est
@@ -71,7 +94,7 @@ public sealed class ClientFichier
                                                          TimeSpan.FromSeconds(60)];
 
     /// <summary>Passe l'ordonnanceur et demande à 1fichier ce qu'il y a dedans.</summary>
-    public async Task<JsonElement> AppelerAsync(string chemin, object corps, CancellationToken annulation)
+    public async Task<JsonElement> AppelerAsync(string chemin, object corps, CancellationToken annulation = default)
     {
         var json = JsonSerializer.Serialize(corps);
         for (var essai = 0;; essai++)
@@ -166,9 +189,9 @@ public sealed class ClientFichier
         return "";
     }
 
-    public async Task<ContenuDossier> ListerAsync(long dossierId, CancellationToken annulation)
+    public async Task<ContenuDossier> ListerAsync(long dossierId, CancellationToken annulation = default)
     {
-        var rep = await AppelerAsync("folder/ls.cgi", new { folder_id = dossierId, oneshot = 1 }, annulation);
+        var rep = await AppelerAsync("folder/ls.cgi", new { folder_id = dossierId, files = 1 }, annulation);
         var dossiers = new List<DossierFichier>();
         if (rep.TryGetProperty("sub_folders", out var sous) && sous.ValueKind == JsonValueKind.Array)
         {
@@ -284,7 +307,7 @@ public sealed class ClientFichier
                  : n;
     }
 
-    public async Task<long> CreerDossierAsync(long parent, string nom, CancellationToken annulation)
+    public async Task<long> CreerDossierAsync(long parent, string nom, CancellationToken annulation = default)
     {
         var rep = await AppelerAsync("folder/mkdir.cgi", new { name = NomDossier(nom), parent }, annulation);
         var id = Long(rep, "folder_id");
@@ -293,17 +316,17 @@ public sealed class ClientFichier
         return id;
     }
 
-    public Task RenommerDossierAsync(long id, string nom, CancellationToken annulation) =>
+    public Task RenommerDossierAsync(long id, string nom, CancellationToken annulation = default) =>
         AppelerAsync("folder/mv.cgi", new { folder_id = id, name = NomDossier(nom) }, annulation);
 
-    public Task DeplacerDossierAsync(long id, long destination, CancellationToken annulation) =>
+    public Task DeplacerDossierAsync(long id, long destination, CancellationToken annulation = default) =>
         AppelerAsync("folder/mv.cgi", new { folder_id = id, destination }, annulation);
 
-    public Task EffacerDossierAsync(long id, CancellationToken annulation) =>
+    public Task EffacerDossierAsync(long id, CancellationToken annulation = default) =>
         AppelerAsync("folder/rm.cgi", new { folder_id = id }, annulation);
 
     public async Task<int> EffacerDossierToutAsync(long id, Func<long, Task<ContenuDossier>> lire,
-                                                   CancellationToken annulation)
+                                                   CancellationToken annulation = default)
     {
         var contenu = await lire(id);
         var n = 0;
@@ -319,7 +342,7 @@ public sealed class ClientFichier
         return n + 1;
     }
 
-    public async Task PartagerAsync(long id, IReadOnlyList<Partage> partages, CancellationToken annulation)
+    public async Task PartagerAsync(long id, IReadOnlyList<Partage> partages, CancellationToken annulation = default)
     {
         try
         {
@@ -351,22 +374,22 @@ public sealed class ClientFichier
                !c.Any(char.IsWhiteSpace);
     }
 
-    public Task RenommerFichierAsync(string url, string nom, CancellationToken annulation) =>
-        AppelerAsync("file/rename.cgi", new { files = new[] { new { url, filename = nom } } }, annulation);
+    public Task RenommerFichierAsync(string url, string nom, CancellationToken annulation = default) =>
+        AppelerAsync("file/rename.cgi", new { urls = new[] { new { url, filename = nom } } }, annulation);
 
     // Les fichiers partent par lots de 100 au plus.
     const int TailleDeLot = 100;
 
-    public async Task DeplacerFichiersAsync(IList<string> urls, long destination, CancellationToken annulation)
+    public async Task DeplacerFichiersAsync(IList<string> urls, long destination, CancellationToken annulation = default)
     {
         foreach (var lot in urls.Chunk(TailleDeLot))
             await AppelerAsync("file/mv.cgi", new { urls = lot, destination }, annulation);
     }
 
-    public async Task EffacerFichiersAsync(IList<string> urls, CancellationToken annulation)
+    public async Task EffacerFichiersAsync(IList<string> urls, CancellationToken annulation = default)
     {
         foreach (var lot in urls.Chunk(TailleDeLot))
-            await AppelerAsync("file/rm.cgi", new { urls = lot.Select(u => new { url = u }).ToArray() }, annulation);
+            await AppelerAsync("file/rm.cgi", new { files = lot.Select(u => new { url = u }).ToArray() }, annulation);
     }
 
     /// <summary>
@@ -379,7 +402,7 @@ public sealed class ClientFichier
     ///     Le lien de téléchargement que 1fichier donne pour un fichier. Si le compte ne permet pas de
     ///     télécharger, on refuse ici sans appeler.
     /// </summary>
-    public async Task<string> LienDirectAsync(string url, CancellationToken annulation)
+    public async Task<string> LienDirectAsync(string url, CancellationToken annulation = default)
     {
         if (!PeutTelecharger)
             throw new ErreurFichier(0, MessageGratuit);
@@ -397,7 +420,7 @@ public sealed class ClientFichier
 
     sealed record InfoGardee(InfoCompte Info, DateTime Lue);
 
-    public async Task<InfoCompte> InfoAsync(CancellationToken annulation)
+    public async Task<InfoCompte> InfoAsync(CancellationToken annulation = default)
     {
         if (infoGardee == null && FichierInfo != null && File.Exists(FichierInfo))
         {
@@ -443,7 +466,7 @@ public sealed class ClientFichier
     /// <summary>
     ///     La liste de tous les fichiers du compte (file/ls.cgi avec le dossier -1), gardée une heure.
     /// </summary>
-    public async Task<List<FichierFichier>> TousLesFichiersAsync(CancellationToken annulation)
+    public async Task<List<FichierFichier>> TousLesFichiersAsync(CancellationToken annulation = default)
     {
         if (toutGarde != null && DateTime.UtcNow - toutLu < TimeSpan.FromHours(1))
             return toutGarde;

@@ -90,7 +90,7 @@ public sealed class CacheDossiers
     /// Le contenu du dossier : celui du cache s'il est assez jeune, sinon relu par l'API,
     /// avec une seule lecture à la fois par dossier.
     /// </summary>
-    public async Task<ContenuDossier> ObtenirAsync(long id, bool forcer, CancellationToken annulation)
+    public async Task<ContenuDossier> ObtenirAsync(long id, bool forcer, CancellationToken annulation = default)
     {
         Task<ContenuDossier> attendu;
         lock (verrou)

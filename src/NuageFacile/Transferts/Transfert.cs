@@ -2,6 +2,12 @@ namespace NuageFacile.Transferts;
 
 using System.Text.Json.Serialization;
 
+/// <summary>Vers 1fichier (envoi) ou depuis 1fichier (téléchargement).</summary>
+public enum SensTransfert { Envoi, Telechargement }
+
+/// <summary>Où en est un transfert dans la file.</summary>
+public enum EtatTransfert { EnAttente, EnCours, EnPause, Fini, Erreur }
+
 /// <summary>Un transfert vers ou depuis la clé — écrit tel quel sur la clé pour survivre au redémarrage.</summary>
 public sealed class Transfert
     {

@@ -83,7 +83,7 @@ internal sealed partial class FenetrePrincipale : Window
             Background = Brushes.White, ShowInTaskbar = false,
         };
         var arbre = new TreeView { Margin = new Thickness(0, 10, 0, 0) };
-        var racine = NoeudChoix(0, "Mon 1fichier");
+        var racine = new ChoixDossier { Fenetre = this, Arbre = arbre, Dialogue = fenetre }.Noeud(0, "Mon 1fichier");
         arbre.Items.Add(racine);
         racine.IsExpanded = true;
         long? choix = null;
@@ -164,7 +164,7 @@ internal sealed partial class FenetrePrincipale : Window
             string rapport;
             try
             {
-                rapport = await EssaiBoutons(essai);
+                rapport = await EssaiAuto(essai);
             }
             catch (Exception ex)
             {
@@ -421,6 +421,38 @@ internal sealed partial class FenetrePrincipale : Window
             Grid.SetColumn(barre, 2); Grille.Children.Add(barre);
             Grid.SetColumn(info, 3); Grille.Children.Add(info);
             Grid.SetColumn(actions, 4); Grille.Children.Add(actions);
+        }
+
+        /// <summary>Met la ligne à jour ; les boutons ne sont refaits que quand l'état change.</summary>
+        public void Mettre(Transfert t, FenetrePrincipale fenetre)
+        {
+            barre.Value = t.Taille > 0 ? 100.0 * t.Fait / t.Taille : 0;
+            info.Foreground = t.Etat == EtatTransfert.Erreur ? Apparence.Danger : Apparence.Doux;
+            info.Text = t.Etat switch
+            {
+                EtatTransfert.EnCours => $"{barre.Value:0} %" + (t.Vitesse > 0 ? $" · {Apparence.Taille((long)t.Vitesse)}/s" : ""),
+                EtatTransfert.EnAttente => "En attente",
+                EtatTransfert.EnPause => "En pause",
+                EtatTransfert.Fini => "Fini",
+                _ => t.Erreur ?? "Erreur",
+            };
+            ToolTip.SetTip(info, t.Erreur);
+            if (etatDessine == t.Etat) return;
+            etatDessine = t.Etat;
+            actions.Children.Clear();
+            void Action(string glyphe, string bulle, Action faire)
+            {
+                var b = Apparence.BoutonIcone(glyphe, bulle);
+                b.Click += (_, _) => faire();
+                actions.Children.Add(b);
+            }
+            if (t.Etat is EtatTransfert.EnCours or EtatTransfert.EnAttente)
+                Action("\uE769", "Pause", () => fenetre.transferts.Pause(t.Id));
+            if (t.Etat is EtatTransfert.EnPause or EtatTransfert.Erreur)
+                Action("\uE768", t.Etat == EtatTransfert.EnPause ? "Reprendre" : "Réessayer", () => fenetre.transferts.Reprendre(t.Id));
+            if (t.Etat == EtatTransfert.Fini && t.Sens == SensTransfert.Telechargement)
+                Action("\uE838", "Montrer dans l'explorateur", () => Lecteur.MontrerDansExplorateur(t.CheminLocal));
+            Action("\uE711", "Retirer", () => fenetre.transferts.Retirer(t.Id));
         }
     }
 }

@@ -19,7 +19,7 @@ public static class Envoi
     }
 
     public static async Task<string> LancerAsync(Transfert t, ClientFichier c, HttpClient http,
-        IProgress<long>? progression, CancellationToken annulation)
+        IProgress<long>? progression, CancellationToken annulation = default)
     {
         var info = new FileInfo(t.CheminLocal);
         if (!info.Exists)
@@ -126,7 +126,7 @@ public static class Envoi
     }
 
     public static async Task<List<Transfert>> PreparerDossierAsync(ClientFichier c, string dossierLocal,
-        long parent, CancellationToken annulation)
+        long parent, CancellationToken annulation = default)
     {
         var liste = new List<Transfert>();
         var id = await c.CreerDossierAsync(parent, Path.GetFileName(dossierLocal.TrimEnd('\\', '/')), annulation);
