@@ -231,7 +231,7 @@ internal sealed partial class FenetrePrincipale : Window
         AjouterEntete("Taille", 2, "taille", HorizontalAlignment.Right);
         AjouterEntete("Date", 3, "date", HorizontalAlignment.Left);
 
-        liste.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Element>((e, _) => Ligne(e));
+        liste.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Element>((e, _) => e is null ? null : Ligne(e)); // recyclée, une ligne est vidée
 
         var zone = new Panel { Children = { liste, lblVide } };
         var droite = new Grid
