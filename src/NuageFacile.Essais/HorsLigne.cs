@@ -127,6 +127,20 @@ internal static class EssaisHorsLigne
             return corps.GetProperty("name").GetString() == "L’été ”chaud” a-b (x)";
         });
 
+        // Compte gratuit (offer 0) : ni lien direct ni appel, le message dit pourquoi.
+        yield return ("CompteGratuit", async () =>
+        {
+            FauxServeur faux = new FauxServeur().Ajouter(HttpStatusCode.OK, "{\"status\":\"OK\",\"offer\":0,\"hot_storage\":0,\"cold_storage\":5}");
+            ClientFichier c = new ClientFichier("cle", faux);
+            await c.InfoAsync();
+            try
+            {
+                await c.LienDirectAsync("https://1fichier.com/?abc");
+                return false;
+            }
+            catch (ErreurFichier e) { return !c.PeutTelecharger && e.Message == ClientFichier.MessageGratuit && faux.Demandes.Count == 1; }
+        });
+
         foreach ((string, Func<Task<bool>>) essai in EssaisCle.Liste())
             yield return essai;
         foreach ((string, Func<Task<bool>>) essai in EssaisTransferts.Liste())
@@ -134,6 +148,10 @@ internal static class EssaisHorsLigne
         foreach ((string, Func<Task<bool>>) essai in EssaisEnvoi.Liste())
             yield return essai;
         foreach ((string, Func<Task<bool>>) essai in EssaisPartage.Liste())
+            yield return essai;
+        foreach ((string, Func<Task<bool>>) essai in EssaisSauvegarde.Liste())
+            yield return essai;
+        foreach ((string, Func<Task<bool>>) essai in EssaisMiseAJour.Liste())
             yield return essai;
     }
 }
