@@ -333,6 +333,8 @@ internal sealed partial class FenetrePrincipale : Window
 
     async Task AllerA(long id, List<(long Id, string Nom)> nouveauChemin)
     {
+        // Un autre dossier que celui choisi dans l'arbre : l'arbre ne le garde pas choisi (il y ramènerait).
+        if (arbre.SelectedItem is TreeViewItem { Tag: long choisi } && choisi != id) arbre.SelectedItem = null;
         modeRecherche = false;
         recherche.Watermark = "Chercher dans ce dossier";
         courant = id;

@@ -414,7 +414,7 @@ internal sealed partial class FenetrePrincipale : Window
             barre = new ProgressBar { Minimum = 0, Maximum = 100, Height = 6, VerticalAlignment = VerticalAlignment.Center };
             info = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0) };
             actions = new StackPanel { Orientation = Orientation.Horizontal };
-            Grille.Children.Add(Apparence.Icone(sens == Transferts.SensTransfert.Envoi ? "\uE896" : "\uE898", 14, Apparence.Accent));
+            Grille.Children.Add(Apparence.Icone(sens == Transferts.SensTransfert.Envoi ? "\uE898" : "\uE896", 14, Apparence.Accent));
             var libelle = new TextBlock { Text = nom, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(4, 0, 10, 0) };
             ToolTip.SetTip(libelle, nom);
             Grid.SetColumn(libelle, 1); Grille.Children.Add(libelle);
