@@ -185,6 +185,9 @@ internal sealed partial class FenetrePrincipale : Window
         arbre.Items.Add(racine);
         racine.IsExpanded = true;
         await AllerA(0, [(0, "Mon 1fichier")]);
+        // Le dernier dossier ouvert, s'il est encore là.
+        if (reglages.DernierDossier != 0 && noeuds.TryGetValue(reglages.DernierDossier, out var dernier))
+            await AllerA(reglages.DernierDossier, CheminVers(dernier));
         MettreAJourEspace();
         ChercherMaj();
         // Les transferts s'affichent tout seul, sans interaction.
