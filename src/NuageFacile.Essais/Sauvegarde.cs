@@ -46,7 +46,7 @@ internal static class EssaisSauvegarde
             await sauvegarde.RecupererAsync("programmes/Mes programmes.tar", local, null);
             string recu = Path.Combine(local, "Mes programmes", "reglages.ini");
             bool enClair = Directory.EnumerateFileSystemEntries(coffre, "*", SearchOption.AllDirectories)
-                .Any(f => f.Contains("Mes programmes") || f.Contains("programmes"));
+                .Any(f => Path.GetRelativePath(coffre, f).Contains("programmes"));
             return sauvegarde.Disponible && liste.Count == 1 && liste[0].Nom == "Mes programmes.tar"
                 && liste[0].Taille == new FileInfo(tar).Length && !liste[0].EstDossier
                 && File.Exists(recu) && File.ReadAllBytes(recu).SequenceEqual(octets)
