@@ -141,6 +141,11 @@ internal static class EssaisHorsLigne
             catch (ErreurFichier e) { return !c.PeutTelecharger && e.Message == ClientFichier.MessageGratuit && faux.Demandes.Count == 1; }
         });
 
+        // Les tailles : sur 1024 pour les fichiers, sur 1000 pour le stockage du compte, virgule française.
+        yield return ("Tailles", () => Task.FromResult(
+            Apparence.Taille(12) == "12 o" && Apparence.Taille(1536) == "1,5 Ko" && Apparence.Taille(367856162) == "350,8 Mo"
+            && Apparence.TailleDecimale(1_730_000_000_000) == "1,7 To" && Apparence.TailleDecimale(4_000_000_000_000) == "4 To"));
+
         foreach ((string, Func<Task<bool>>) essai in EssaisCle.Liste())
             yield return essai;
         foreach ((string, Func<Task<bool>>) essai in EssaisTransferts.Liste())
