@@ -19,9 +19,11 @@ internal static class EssaisMiseAJour
             string ici = $"http://127.0.0.1:{port}/";
             byte[] paquet = Encoding.UTF8.GetBytes("pas un vrai paquet");
             string sha = Convert.ToHexStringLower(SHA256.HashData(paquet));
-            string Version(string adresse, string empreinte) =>
-                $"{{\"paquets\":{{\"windows\":{{\"version\":\"99.1.0\",\"adresse\":\"{adresse}\",\"taille\":{paquet.Length},\"sha256\":\"{empreinte}\"}},"
-                + $"\"linux\":{{\"version\":\"99.1.0\",\"adresse\":\"{adresse}\",\"taille\":{paquet.Length},\"sha256\":\"{empreinte}\"}}}}}}";
+            string Version(string adresse, string empreinte)
+            {
+                string p = $"{{\"version\":\"99.1.0\",\"adresse\":\"{adresse}\",\"taille\":{paquet.Length},\"sha256\":\"{empreinte}\"}}";
+                return $"{{\"paquets\":{{\"windows\":{p},\"linux\":{p}}}}}";
+            }
             var pages = new Dictionary<string, string>
             {
                 ["/bonne.json"] = Version(ici + "paquet.zip", sha),

@@ -28,7 +28,7 @@ internal static class EssaisReels
         Directory.CreateDirectory(dossier);
         string source = Path.Combine(dossier, "Fichier d'essai é.txt");
         File.WriteAllText(source, $"Bonjour de Nuage Facile {Guid.NewGuid()}");
-        long essai = 0, sous = 0;
+        long essai = 0;
         string url = null;
 
         Etape("infos du compte", async () => (await client.InfoAsync()).QuotaFroid >= 0);
@@ -58,7 +58,8 @@ internal static class EssaisReels
                     Sens = SensTransfert.Telechargement, Url = url, Nom = "Renommé ✓.txt",
                     Taille = new FileInfo(source).Length, CheminLocal = Path.Combine(dossier, "recu", "Renommé ✓.txt"),
                 };
-                if (Directory.Exists(Path.GetDirectoryName(t.CheminLocal))) Directory.Delete(Path.GetDirectoryName(t.CheminLocal), true);
+                string recu = Path.GetDirectoryName(t.CheminLocal)!;
+                if (Directory.Exists(recu)) Directory.Delete(recu, true);
                 await Telechargement.LancerAsync(t, u => client.LienDirectAsync(u), new HttpClient(), null, default);
                 return File.ReadAllBytes(t.CheminLocal).SequenceEqual(File.ReadAllBytes(source));
             });
@@ -72,7 +73,7 @@ internal static class EssaisReels
             });
             Etape("déplacer le fichier dans un sous-dossier", async () =>
             {
-                sous = await client.CreerDossierAsync(essai, "Sous-dossier");
+                long sous = await client.CreerDossierAsync(essai, "Sous-dossier");
                 await client.DeplacerFichiersAsync([url], sous);
                 return (await client.ListerAsync(sous)).Fichiers.Any(f => f.Url == url)
                     && !(await client.ListerAsync(essai)).Fichiers.Any(f => f.Url == url);
