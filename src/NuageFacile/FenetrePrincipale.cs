@@ -114,7 +114,7 @@ internal sealed partial class FenetrePrincipale : Window
         recherche = new TextBox { Width = 240, VerticalAlignment = VerticalAlignment.Center, Watermark = "Chercher dans ce dossier" };
         lblEtat = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Foreground = Apparence.Doux, TextTrimming = TextTrimming.CharacterEllipsis };
         lblEspace = new TextBlock { Margin = new Thickness(0, 4, 0, 0), Foreground = Apparence.Doux, FontSize = 12, TextWrapping = TextWrapping.Wrap };
-        miseAJour = new MiseAJour(Program.Option(Program.Arguments, "--source-maj") ?? "https://nuage-facile.example/version.json");
+        miseAJour = new MiseAJour(Program.Option(Program.Arguments, "--source-maj") ?? MiseAJour.SourceOfficielle);
         btnMaj = new Button
         {
             IsVisible = false,

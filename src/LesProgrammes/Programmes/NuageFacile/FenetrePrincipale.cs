@@ -347,6 +347,11 @@ internal sealed partial class FenetrePrincipale : Window
         {
             return;
         }
+        if (!MiseAJour.InstallationAutomatique)
+        {
+            Lecteur.OuvrirPage(MiseAJour.PageTelechargement);
+            return;
+        }
         if (transferts is not null && transferts.Tous.Any(t => t.Etat == EtatTransfert.EnCours))
         {
             await Dialogues.Prevenir(this, "Mise à jour",
