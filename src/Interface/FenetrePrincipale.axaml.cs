@@ -54,7 +54,7 @@ internal sealed partial class FenetrePrincipale : Window
 				etape(haut?.Etat == EtatTransfert.Fini, "Envoyer : " + (haut?.Erreur ?? haut?.Etat.ToString() ?? "trop long"));
 				Element? fichier = await Attendre(() => elements.FirstOrDefault(e => !e.EstDossier && e.Nom.EndsWith(".txt", StringComparison.Ordinal) && e.Fichier.Id > 0), 150);
 				etape(fichier is not null, "le fichier envoyé apparaît dans la liste");
-				if (fichier is null) return r.ToString();
+				if (fichier is null) throw new InvalidOperationException("rien à renommer ni à télécharger");
 				await Renommer(fichier, "Renommé ✓.txt");
 				Element? renomme = elements.FirstOrDefault(e => e.Nom == "Renommé ✓.txt");
 				etape(renomme is not null, "Renommer");
@@ -69,9 +69,9 @@ internal sealed partial class FenetrePrincipale : Window
 				etape(bas?.Etat == EtatTransfert.Fini && File.ReadAllText(bas.CheminLocal!) == File.ReadAllText(source), "Télécharger : contenu identique");
 				await Deplacer(new() { renomme! }, sous);
 				etape(!elements.Contains(renomme!), "Déplacer vers le sous-dossier");
-				var effaces = elements.Where(e => e.EstDossier && e.Nom.StartsWith("Essai boutons ")).ToList();
+				var effaces = elements.Where(e => e.EstDossier && e.Nom == "Sous-dossier l’essai").ToList();
 				await Effacer(effaces);
-				etape(!elements.Any(e => e.EstDossier && e.Nom.StartsWith("Essai boutons ")), "Effacer");
+				etape(effaces.Count == 1 && !elements.Any(e => e.EstDossier && e.Nom == "Sous-dossier l’essai"), "Effacer");
 			}
 			catch (Exception ex)
 			{

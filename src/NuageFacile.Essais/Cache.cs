@@ -32,8 +32,10 @@ internal static class EssaisCle
             byte[] brut = File.ReadAllBytes(Path.Combine(rep, "cle.bin"));
             bool serieEnClair = Encoding.UTF8.GetString(brut).Contains("CleSecreteEssai1234567890")
                 || Encoding.Unicode.GetString(brut).Contains("CleSecreteEssai1234567890");
+            // hors de Windows, cle.bin n'est lisible que par son utilisateur
+            bool prive = OperatingSystem.IsWindows() || (File.GetUnixFileMode(Path.Combine(rep, "cle.bin")) & (UnixFileMode.GroupRead | UnixFileMode.OtherRead)) == 0;
             Cle.Oublier(rep);
-            return Task.FromResult(relu == "CleSecreteEssai1234567890" && !serieEnClair && Cle.Charger(rep) == null);
+            return Task.FromResult(relu == "CleSecreteEssai1234567890" && !serieEnClair && prive && Cle.Charger(rep) == null);
         });
 
         // La clé de rclone.conf (section du premier bloc), et rien si le fichier manque.
@@ -96,6 +98,16 @@ internal static class EssaisCle
             CacheDossiers lecture = new CacheDossiers(new ClientFichier("cle", faux), fichier);
             ContenuDossier connu = lecture.Connu(5);
             return connu is not null && connu.Fichiers[0].Nom == "a.mkv" && connu.Nom == "Cinq" && faux.Demandes.Count == 0;
+        });
+
+        // Le premier qui demande renonce : celui qui attend la même lecture la reçoit quand même.
+        yield return ("CacheAnnulationPartagee", async () =>
+        {
+            CacheDossiers cache = new CacheDossiers(new ClientFichier("cle", new FauxServeur().Ajouter(HttpStatusCode.OK, Dossier5)),
+                Path.Combine(Temp("cache"), "cache.json"));
+            Task<ContenuDossier> premier = cache.ObtenirAsync(5, true, new System.Threading.CancellationToken(true));
+            ContenuDossier second = await cache.ObtenirAsync(5, true);
+            return premier.IsCanceled && second.Fichiers[0].Nom == "a.mkv";
         });
     }
 }

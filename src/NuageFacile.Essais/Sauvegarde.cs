@@ -47,10 +47,17 @@ internal static class EssaisSauvegarde
             string recu = Path.Combine(local, "Mes programmes", "reglages.ini");
             bool enClair = Directory.EnumerateFileSystemEntries(coffre, "*", SearchOption.AllDirectories)
                 .Any(f => Path.GetRelativePath(coffre, f).Contains("programmes"));
+            // Une archive que tar ne sait pas ouvrir : l'échec remonte, et ce qui a été déchiffré reste.
+            string abime = Path.Combine(racine, "abime");
+            File.WriteAllText(abime + ".tar", "pas une archive");
+            Rclone(dossier, "copyto", abime + ".tar", "chiffre:abime.tar");
+            bool refuse = false;
+            try { await sauvegarde.RecupererAsync("abime.tar", abime, null); }
+            catch (IOException) { refuse = File.Exists(Path.Combine(abime, "abime.tar.partiel")); }
             return sauvegarde.Disponible && liste.Count == 1 && liste[0].Nom == "Mes programmes.tar"
                 && liste[0].Taille == new FileInfo(tar).Length && !liste[0].EstDossier
                 && File.Exists(recu) && File.ReadAllBytes(recu).SequenceEqual(octets)
-                && !Directory.EnumerateFiles(local, "*.partiel").Any() && !enClair;
+                && !Directory.EnumerateFiles(local, "*.partiel").Any() && !enClair && refuse;
         });
     }
 }

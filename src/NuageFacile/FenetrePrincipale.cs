@@ -93,7 +93,8 @@ internal sealed partial class FenetrePrincipale : Window
         Background = Brushes.White;
         try
         {
-            Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://NuageFacile/logo.png")));
+            using var logo = Avalonia.Platform.AssetLoader.Open(new Uri("avares://NuageFacile/logo.png"));
+            Icon = new WindowIcon(logo);
         }
         catch { /* l'icône n'est pas critique */ }
 
@@ -308,7 +309,7 @@ internal sealed partial class FenetrePrincipale : Window
     {
         try
         {
-            var flux = Avalonia.Platform.AssetLoader.Open(new Uri("avares://NuageFacile/logo.png"));
+            using var flux = Avalonia.Platform.AssetLoader.Open(new Uri("avares://NuageFacile/logo.png"));
             return new Avalonia.Media.Imaging.Bitmap(flux);
         }
         catch

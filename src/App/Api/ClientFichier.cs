@@ -120,7 +120,7 @@ public sealed class ClientFichier
                     dernier = DateTime.UtcNow;
                 }
 
-                texte = await reponse.Content.ReadAsStringAsync(annulation);
+                using (reponse) texte = await reponse.Content.ReadAsStringAsync(annulation);
             }
             finally
             {

@@ -103,9 +103,10 @@ public sealed class CacheDossiers
             }
 
             if (!enCours.TryGetValue(id, out attendu))
-                enCours[id] = attendu = Lire(id, annulation);
+                enCours[id] = attendu = Lire(id, CancellationToken.None);
         }
-        return await attendu;
+        // Chacun renonce pour lui seul : la lecture partagée va au bout pour les autres.
+        return await attendu.WaitAsync(annulation);
     }
 
     private async Task<ContenuDossier> Lire(long id, CancellationToken annulation)
@@ -139,12 +140,14 @@ public sealed class CacheDossiers
     {
         try
         {
-            string json;
-            lock (verrou) json = JsonSerializer.Serialize(entrees);
-            Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
-            var tmp = fichier + ".tmp";
-            File.WriteAllText(tmp, json);
-            File.Move(tmp, fichier, overwrite: true);
+            lock (verrou)
+            {
+                string json = JsonSerializer.Serialize(entrees);
+                Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
+                var tmp = fichier + ".tmp";
+                File.WriteAllText(tmp, json);
+                File.Move(tmp, fichier, overwrite: true);
+            }
         }
         catch { }
     }

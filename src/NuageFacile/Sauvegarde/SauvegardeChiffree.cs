@@ -99,7 +99,7 @@ public sealed class SauvegardeChiffree
             {
             string err = await p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();
-            if(p.ExitCode != 0 && p.ExitCode != 1)
+            if(p.ExitCode != 0)
                 throw new IOException("Ouverture de « " + nom + " » impossible : " + Derniere(err));
             }
             File.Delete(tar);

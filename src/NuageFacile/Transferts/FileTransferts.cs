@@ -308,13 +308,13 @@ public sealed class FileTransferts
             lock(verrou)
                 {
                 json = JsonSerializer.Serialize(tous);
-            }
         Directory.CreateDirectory(Path.GetDirectoryName(fichier));
         // On écrit à côté, puis on échange : une écriture coupée en plein milieu
         // laisserait un fichier à moitié écrit, et la file ne se relirait plus.
         string temporaire = fichier + ".tmp";
         File.WriteAllText(temporaire, json);
         File.Move(temporaire, fichier, true);
+            }
         }
         catch
         {

@@ -75,7 +75,8 @@ public static class Telechargement
     /// ce qui manque, plutôt que de montrer un échec à recommencer à la main.
     /// </summary>
     private static bool EstPassager(Exception ex) => ex is IOException
-        or System.Net.Http.HttpRequestException
+        or System.Net.Http.HttpRequestException { StatusCode: null or >= System.Net.HttpStatusCode.InternalServerError
+            or System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.TooManyRequests }
         or TaskCanceledException;
 
     /// <summary>
@@ -99,7 +100,7 @@ public static class Telechargement
             }
         if(!reponse.IsSuccessStatusCode)
             {
-            throw new System.Net.Http.HttpRequestException($"Le serveur de 1fichier a répondu {(int)reponse.StatusCode}.");
+            throw new System.Net.Http.HttpRequestException($"Le serveur de 1fichier a répondu {(int)reponse.StatusCode}.", null, reponse.StatusCode);
             }
         if(deja > 0 && reponse.StatusCode != System.Net.HttpStatusCode.PartialContent)
             {

@@ -21,7 +21,11 @@ internal static class Cle
     public static void Garder(string cle, string? dossier = null)
     {
         Directory.CreateDirectory(dossier ?? DossierDonnees);
-        File.WriteAllBytes(Fichier(dossier), Chiffrer(Encoding.UTF8.GetBytes(cle)));
+        // Refait à neuf : hors de Windows, lisible et modifiable par l'utilisateur seul.
+        Oublier(dossier);
+        using var flux = new FileStream(Fichier(dossier), new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write,
+            UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite });
+        flux.Write(Chiffrer(Encoding.UTF8.GetBytes(cle)));
     }
 
     // La clé gardée, ou null s'il n'y en a pas (ou plus lisible).
@@ -32,7 +36,7 @@ internal static class Cle
             var f = Fichier(dossier);
             return File.Exists(f) ? Encoding.UTF8.GetString(Dechiffrer(File.ReadAllBytes(f))) : null;
         }
-        catch (CryptographicException) { return null; }
+        catch (Exception e) when (e is CryptographicException or ArgumentOutOfRangeException) { return null; }
     }
 
     public static void Oublier(string? dossier = null)
@@ -61,7 +65,8 @@ internal static class Cle
         return null;
     }
 
-    // Windows : DPAPI, pour l'utilisateur. Ailleurs : AES, sous une clé tirée de ce PC et de l'utilisateur.
+    // Windows : DPAPI, pour l'utilisateur. Ailleurs : AES, sous une clé tirée de ce PC et de l'utilisateur,
+    // dans un fichier que lui seul peut lire.
     static byte[] Chiffrer(byte[] clair)
     {
         if (OperatingSystem.IsWindows())
