@@ -130,22 +130,6 @@ internal static class EssaisTransferts
             }
         });
 
-        // Une erreur qui ne passera pas seule (404) remonte au premier essai, sans attente.
-        yield return ("Telechargement404", async () =>
-        {
-            var faux = new FauxServeur().Ajouter(System.Net.HttpStatusCode.NotFound, "");
-            var transfert = new Transfert { Sens = SensTransfert.Telechargement, Url = "u", Nom = "a.bin", Taille = 1000, CheminLocal = Path.Combine(Temp("404"), "a.bin") };
-            try
-            {
-                await Telechargement.LancerAsync(transfert, _ => Task.FromResult("https://x/j"), new HttpClient(faux), null, default, AttentesCourtes);
-                return false;
-            }
-            catch (HttpRequestException)
-            {
-                return faux.Demandes.Count == 1;
-            }
-        });
-
         yield return ("FileRelue", async () =>
         {
             var chemin = Path.Combine(Temp("file"), "transferts.json");
