@@ -93,8 +93,7 @@ internal sealed partial class FenetrePrincipale : Window
         Background = Brushes.White;
         try
         {
-            using var logo = Avalonia.Platform.AssetLoader.Open(new Uri("avares://NuageFacile/logo.png"));
-            Icon = new WindowIcon(logo);
+            Icon = new WindowIcon(Logo());
         }
         catch { /* l'icône n'est pas critique */ }
 
