@@ -79,10 +79,10 @@ internal static class EssaisHorsLigne
             FauxServeur faux = new FauxServeur().Ajouter(HttpStatusCode.OK, ExempleDossier);
             ClientFichier c = new ClientFichier("cle", faux);
             ContenuDossier d = await c.ListerAsync(0);
-            FichierFichier mp4 = d.Fichiers.FirstOrDefault(x => x.Nom == "Série tv.mkv");
+            FichierFichier mkv = d.Fichiers.FirstOrDefault(x => x.Nom == "Série tv.mkv");
             return d.SousDossiers.Count == 1 && d.SousDossiers[0].LienPartage == "https://1fichier.com/dir/tjf6UVYR"
                 && d.SousDossiers[0].Nom == "Série tv"
-                && d.Fichiers.Count == 2 && mp4 != null && mp4.Taille == 367856162 && d.Fichiers[1].MotDePasse
+                && d.Fichiers.Count == 2 && mkv != null && mkv.Taille == 367856162 && d.Fichiers[1].MotDePasse
                 && faux.Demandes[0].Item2.Contains("\"files\":1");
         });
 

@@ -11,9 +11,9 @@ internal static class EssaisSauvegarde
     // rclone avec cette carte ; rend sa sortie, ou lève son erreur.
     static string Rclone(string dossier, params string[] args)
     {
-        var tete = new ProcessStartInfo(Path.Combine(dossier, "rclone.exe")) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args.Concat(["--config", Path.Combine(dossier, "rclone.conf")])) tete.ArgumentList.Add(a);
-        using var p = Process.Start(tete)!;
+        var demarrage = new ProcessStartInfo(Path.Combine(dossier, "rclone.exe")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args.Concat(["--config", Path.Combine(dossier, "rclone.conf")])) demarrage.ArgumentList.Add(a);
+        using var p = Process.Start(demarrage)!;
         var sortie = p.StandardOutput.ReadToEnd();
         var erreur = p.StandardError.ReadToEnd();
         p.WaitForExit();

@@ -88,7 +88,7 @@ internal sealed partial class FenetrePrincipale : Window
     /// courant.</summary>
     private async void Deposer(object? _, DragEventArgs e)
     {
-        if (!SansCompte())
+        if (!PeutRecevoir())
         {
             lblEtat.Text = "Ouvre d'abord le dossier où envoyer ces fichiers.";
             return;
@@ -108,9 +108,9 @@ internal sealed partial class FenetrePrincipale : Window
 
     /// <summary>La liste montre un vrai dossier de 1fichier qui peut recevoir des fichiers :
     /// connecté, hors recherche, hors sauvegarde.</summary>
-    private bool SansCompte() => client is not null && !modeRecherche && !EstSauvegarde();
+    private bool PeutRecevoir() => client is not null && !modeRecherche && !EstSauvegarde();
 
-    private async void CliqueFichier(object? _, RoutedEventArgs e) => await NouveauDossierDemande();
+    private async void CliqueNouveau(object? _, RoutedEventArgs e) => await NouveauDossierDemande();
 
     private async void CliquePartager(object? _, RoutedEventArgs e) => await PartagerDemande();
 

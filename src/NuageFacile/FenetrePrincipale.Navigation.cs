@@ -191,9 +191,9 @@ internal sealed partial class FenetrePrincipale : Window
         MettreAJourEspace();
         ChercherMaj();
         // Les transferts s'affichent tout seul, sans interaction.
-        var miseAJour = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        miseAJour.Tick += (_, _) => { if (transfertsChanges) { transfertsChanges = false; DessinerTransferts(); } };
-        miseAJour.Start();
+        var minuterie = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        minuterie.Tick += (_, _) => { if (transfertsChanges) { transfertsChanges = false; DessinerTransferts(); } };
+        minuterie.Start();
         await LancerOptions();
     }
 

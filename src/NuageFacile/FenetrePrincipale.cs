@@ -214,9 +214,9 @@ internal sealed partial class FenetrePrincipale : Window
         cote.Children.Add(new ScrollViewer { Content = arbre, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto });
 
         // ---- En-tête central : boutons d'action + chemin + recherche ----
-        var chemin = new WrapPanel { Margin = new Thickness(10, 8, 10, 4) };
+        var barreActions = new WrapPanel { Margin = new Thickness(10, 8, 10, 4) };
         foreach (var b in new[] { btnTelecharger, btnEnvoyer, btnNouveau, btnRenommer, btnDeplacer, btnEffacer, btnLien, btnPartager, btnRecuperer })
-            chemin.Children.Add(b);
+            barreActions.Children.Add(b);
         btnRecuperer.IsVisible = false;
 
         var ligneRecherche = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto"), Margin = new Thickness(16, 2, 12, 8) };
@@ -278,7 +278,7 @@ internal sealed partial class FenetrePrincipale : Window
         // ---- Tout réunir : bannières en haut, bannière d'état en bas ----
         var fond = new DockPanel();
         foreach (var (ctrl, dock) in new (Control, Dock)[]
-                 { (chemin, Dock.Top), (ligneRecherche, Dock.Top), (barreEtat, Dock.Bottom), (panneauTransferts, Dock.Bottom) })
+                 { (barreActions, Dock.Top), (ligneRecherche, Dock.Top), (barreEtat, Dock.Bottom), (panneauTransferts, Dock.Bottom) })
         {
             DockPanel.SetDock(ctrl, dock);
             fond.Children.Add(ctrl);
@@ -290,13 +290,13 @@ internal sealed partial class FenetrePrincipale : Window
             ColumnDefinitions = new ColumnDefinitions("260,1,*")
         };
         racine.Children.Add(cote);
-        var fentre = new GridSplitter
+        var separateur = new GridSplitter
         {
             Background = Apparence.Filet,
             ResizeDirection = GridResizeDirection.Columns
         };
-        Grid.SetColumn(fentre, 1);
-        racine.Children.Add(fentre);
+        Grid.SetColumn(separateur, 1);
+        racine.Children.Add(separateur);
         Grid.SetColumn(fond, 2);
         racine.Children.Add(fond);
 

@@ -87,15 +87,15 @@ public sealed class SauvegardeChiffree
             throw new IOException("Récupération de « " + nom + " » impossible : " + Derniere(erreur));
             }
         etat?.Report("Ouverture de « " + nom + " »…");
-        var tete = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "tar.exe"))
+        var demarrage = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "tar.exe"))
             {
             UseShellExecute = false,
             CreateNoWindow = true,
             RedirectStandardError = true
         };
         foreach(string a in new[]{ "-x", "-f", tar, "-C", dossierLocal })
-            tete.ArgumentList.Add(a);
-        using(Process p = Process.Start(tete)!)
+            demarrage.ArgumentList.Add(a);
+        using(Process p = Process.Start(demarrage)!)
             {
             string err = await p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();
@@ -118,7 +118,7 @@ public sealed class SauvegardeChiffree
         await UnSeul.WaitAsync();
         try
             {
-            var tete = new ProcessStartInfo(Rclone)
+            var demarrage = new ProcessStartInfo(Rclone)
                 {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -127,10 +127,10 @@ public sealed class SauvegardeChiffree
                 StandardOutputEncoding = System.Text.Encoding.UTF8,
                 StandardErrorEncoding = System.Text.Encoding.UTF8
             };
-            foreach(string a in args) tete.ArgumentList.Add(a);
+            foreach(string a in args) demarrage.ArgumentList.Add(a);
             foreach(string a in new[]{ "--config", Conf, "--retries", "3", "--low-level-retries", "10" })
-                tete.ArgumentList.Add(a);
-            using Process p = Process.Start(tete)!;
+                demarrage.ArgumentList.Add(a);
+            using Process p = Process.Start(demarrage)!;
             Task<string> sortie = p.StandardOutput.ReadToEndAsync();
             Task<string> erreur = p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();

@@ -56,10 +56,10 @@ public static class Envoi
         }
 
         // 3. La confirmation, qui répond en JSON avec le lien.
-        using var crochet = new HttpRequestMessage(HttpMethod.Get, "https://" + hote + "/end.pl?xid=" + id);
-        crochet.Headers.Add("JSON", "1");
-        crochet.Headers.Authorization = new AuthenticationHeaderValue("Bearer", c.Cle);
-        using var confirmation = await http.SendAsync(crochet, annulation);
+        using var requeteFin = new HttpRequestMessage(HttpMethod.Get, "https://" + hote + "/end.pl?xid=" + id);
+        requeteFin.Headers.Add("JSON", "1");
+        requeteFin.Headers.Authorization = new AuthenticationHeaderValue("Bearer", c.Cle);
+        using var confirmation = await http.SendAsync(requeteFin, annulation);
         var texte = await confirmation.Content.ReadAsStringAsync(annulation);
         string? lien = null;
         try
@@ -97,7 +97,7 @@ public static class Envoi
             Headers.ContentLength = _avant.Length + taille + _apres.Length;
         }
 
-        protected override async Task SerializeToStreamAsync(Stream sortie, TransportContext? atelier, CancellationToken annulation)
+        protected override async Task SerializeToStreamAsync(Stream sortie, TransportContext? contexte, CancellationToken annulation)
         {
             await sortie.WriteAsync(_avant, annulation);
             using var fichier = new FileStream(_chemin, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
@@ -115,8 +115,8 @@ public static class Envoi
             await sortie.WriteAsync(_apres, annulation);
         }
 
-        protected override Task SerializeToStreamAsync(Stream sortie, TransportContext? atelier)
-            => SerializeToStreamAsync(sortie, atelier, default);
+        protected override Task SerializeToStreamAsync(Stream sortie, TransportContext? contexte)
+            => SerializeToStreamAsync(sortie, contexte, default);
 
         protected override bool TryComputeLength(out long longueur)
         {
