@@ -35,7 +35,7 @@ internal sealed partial class FenetrePrincipale : Window
             case Key.Back:
                 e.Handled = true;
                 if (chemin.Count > 1)
-                    await AllerA(chemin[chemin.Count - 2].Item1, [.. chemin.Take(chemin.Count - 1)]);
+                    await AllerA(chemin[chemin.Count - 2].Id, [.. chemin.Take(chemin.Count - 1)]);
                 break;
             case Key.Delete:
                 {
@@ -169,7 +169,7 @@ internal sealed partial class FenetrePrincipale : Window
     }
 
     /// <summary>Un dossier affiché dans l'arbre de la boîte de choix.</summary>
-    private sealed partial class NoeudDossier
+    private sealed class NoeudDossier
     {
         public TreeViewItem Item = null!;
         public long Id;

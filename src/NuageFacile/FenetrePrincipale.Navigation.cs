@@ -287,9 +287,7 @@ internal sealed partial class FenetrePrincipale : Window
             if (n.Items.Count != 1 || n.Items[0] is not TreeViewItem { Tag: null }) return;
             try
             {
-                long maintenant = id;
-                var contenu2 = await cache.ObtenirAsync(id, false);
-                RemplirNoeud(maintenant, contenu2);
+                RemplirNoeud(id, await cache.ObtenirAsync(id, false));
             }
             catch (Exception ex) { lblEtat.Text = ex.Message; }
         };
@@ -394,13 +392,12 @@ internal sealed partial class FenetrePrincipale : Window
             q = q.Where(e => SansAccents(e.Nom).Contains(filtre));
 
         var comparer = StringComparer.Create(Fr, ignoreCase: true);
-        IOrderedEnumerable<Element> tries = tri switch
+        q = tri switch
         {
             "taille" => triInverse ? q.OrderBy(e => !e.EstDossier).ThenByDescending(e => e.Taille) :  q.OrderBy(e => !e.EstDossier).ThenBy(e => e.Taille),
             "date" => triInverse ? q.OrderBy(e => !e.EstDossier).ThenByDescending(e => e.Date) :  q.OrderBy(e => !e.EstDossier).ThenBy(e => e.Date),
             _ => triInverse ? q.OrderBy(e => !e.EstDossier).ThenByDescending(e => e.Nom, comparer) :  q.OrderBy(e => !e.EstDossier).ThenBy(e => e.Nom, comparer),
         };
-        q = tries;
         var affiches = q.ToList();
 
         liste.ItemsSource = affiches;

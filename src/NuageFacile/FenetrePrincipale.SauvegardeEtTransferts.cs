@@ -235,9 +235,9 @@ internal sealed partial class FenetrePrincipale : Window
     }
 
     private bool EstSauvegarde() =>
-        !modeRecherche && chemin.Count >= 2 && chemin[1].Item2 == NomSauvegarde && sauvegarde.Disponible;
+        !modeRecherche && chemin.Count >= 2 && chemin[1].Nom == NomSauvegarde && sauvegarde.Disponible;
 
-    private string CheminDansSauvegarde() => string.Join("/", chemin.Skip(2).Select(c => c.Item2));
+    private string CheminDansSauvegarde() => string.Join("/", chemin.Skip(2).Select(c => c.Nom));
 
     private async Task AfficherSauvegarde(string nom)
     {
@@ -401,15 +401,15 @@ internal sealed partial class FenetrePrincipale : Window
 
     /// <summary>Une ligne du panneau des transferts. Contrôles gardés plutôt que reconstruits,
     /// pour que la barre de progression ne saute pas d'un tour à l'autre.</summary>
-    private sealed partial class LigneTransfert
+    private sealed class LigneTransfert
     {
         public readonly Grid Grille;
         private readonly ProgressBar barre;
         private readonly TextBlock info;
         private readonly StackPanel actions;
-        private Transferts.EtatTransfert? etatDessine;
+        private EtatTransfert? etatDessine;
 
-        public LigneTransfert(string nom, Transferts.SensTransfert sens)
+        public LigneTransfert(string nom, SensTransfert sens)
         {
             Grille = new Grid
             {
@@ -419,7 +419,7 @@ internal sealed partial class FenetrePrincipale : Window
             barre = new ProgressBar { Minimum = 0, Maximum = 100, Height = 6, VerticalAlignment = VerticalAlignment.Center };
             info = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0) };
             actions = new StackPanel { Orientation = Orientation.Horizontal };
-            Grille.Children.Add(Apparence.Icone(sens == Transferts.SensTransfert.Envoi ? "\uE898" : "\uE896", 14, Apparence.Accent));
+            Grille.Children.Add(Apparence.Icone(sens == SensTransfert.Envoi ? "\uE898" : "\uE896", 14, Apparence.Accent));
             var libelle = new TextBlock { Text = nom, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(4, 0, 10, 0) };
             ToolTip.SetTip(libelle, nom);
             Grid.SetColumn(libelle, 1); Grille.Children.Add(libelle);

@@ -237,7 +237,7 @@ internal sealed partial class FenetrePrincipale : Window
         var droite = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,*"),
-            Children = { entete, (Control)zone }
+            Children = { entete, zone }
         };
         Grid.SetRow(zone, 1);
 
