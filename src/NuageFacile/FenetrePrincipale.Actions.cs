@@ -171,7 +171,7 @@ sealed partial class FenetrePrincipale : Window
         {
             if (!client.PeutTelecharger)
             {
-                await Dialogues.Prevenir(this, "Regarder", "Télécharger et regarder demandent un abonnement 1fichier (Premium, Premium Light, GOLD ou Access) : 1fichier ne le permet pas aux comptes gratuits par ce moyen. Tu peux quand même parcourir, envoyer, ranger et partager. Pour télécharger, utilise le site de 1fichier.");
+                await Dialogues.Prevenir(this, "Regarder", ClientFichier.MessageGratuit);
                 return;
             }
             try
@@ -198,7 +198,7 @@ sealed partial class FenetrePrincipale : Window
         if (choix.Count == 0) return;
         if (!client.PeutTelecharger)
         {
-            await Dialogues.Prevenir(this, "Télécharger", "Télécharger et regarder demandent un abonnement 1fichier (Premium, Premium Light, GOLD ou Access) : 1fichier ne le permet pas aux comptes gratuits par ce moyen. Tu peux quand même parcourir, envoyer, ranger et partager. Pour télécharger, utilise le site de 1fichier.");
+            await Dialogues.Prevenir(this, "Télécharger", ClientFichier.MessageGratuit);
             return;
         }
         dossierLocal ??= reglages.DossierTelechargement;

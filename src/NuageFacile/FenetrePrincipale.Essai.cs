@@ -18,7 +18,7 @@ namespace NuageFacile;
 /// </summary>
 internal sealed partial class FenetrePrincipale : Window
 {
-	#region Essai de chaîne complète — !essai
+	#region Essai de chaîne complète
 
 	/// Vérification de bout en bout : efface d'abord à la racine les restes d'anciens essais,
 	/// crée un dossier d'essai daté (« Essai boutons 2026-05-14 10-06-34 »), y envoie un

@@ -255,7 +255,7 @@ internal sealed partial class FenetrePrincipale : Window
             elements = contenu.Select(e => e.EstDossier
                 ? new Element
                 {
-                    Dossier = new DossierFichier(-2, e.Nom, e.Date, null, false, null),
+                    Dossier = new DossierFichier(IdDansSauvegarde, e.Nom, e.Date, null, false, null),
                     Parent = -1, CheminChiffre = e.Chemin,
                 }
                 : new Element
@@ -278,7 +278,7 @@ internal sealed partial class FenetrePrincipale : Window
     {
         if (e.EstDossier)
         {
-            await AllerA(-2, chemin.Append((-2L, e.Nom)).ToList());
+            await AllerA(IdDansSauvegarde, chemin.Append((IdDansSauvegarde, e.Nom)).ToList());
         }
         else
         {
